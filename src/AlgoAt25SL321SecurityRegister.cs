@@ -43,7 +43,7 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramDevice:
+                case JobOperation.JobOperationProgram:
                     if (SecurityReg == 0x02)
                     {
                         Console.WriteLine("Programming the security register  <----------------------------------");
@@ -56,10 +56,10 @@ namespace AlgoAdeAt25.AlgoAt25SL321
                     }
                     VerifySecurityRegister();
                     break;
-                case JobOperation.VerifyDevice:
+                case JobOperation.JobOperationVerify:
                     VerifySecurityRegister();
                     break;
-                case JobOperation.ReadDevice:
+                case JobOperation.JobOperationRead:
                     apiResponseDetails apiRet = _api.ReadSpecialData((byte)DeviceSpecialCommands.ReadSecurity, 0x01, (byte)UserOTProtectedCommands.Run, 0);
                     Logger.Info(_api.CreateStringFromBuffer("Read - Security Register: ", apiRet.ResponseData));
                     SecurityReg = apiRet.ResponseData[0];

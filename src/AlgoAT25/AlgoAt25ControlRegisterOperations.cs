@@ -53,7 +53,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Pgm:
+                case JobOperation.JobOperationProgram:
                     {
                         Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
                         SQspiCommandParameters wrStatus = new SQspiCommandParameters("Write Status Register1", 0x01, 1, 1, 1, 1, 0, 0, 0x05, 6, 0xFFFFFFFC, 0, uint.MaxValue);
@@ -76,12 +76,12 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
                     }
                     break;
 
-                case JobOperation.Verify:
+                case JobOperation.JobOperationVerify:
                     Logger.Info("   DUT{0} - Verify Only - Device Register ", _parms.DutId);
                     VerifyStatusRegister();
                     break;
 
-                case JobOperation.ReadOnly:
+                case JobOperation.JobOperationRead:
                     {
                         apiResponseDetails responseValues = _api.ReadSpecialData(0x05, 2, 10);
                         StatusReg1 = responseValues.ResponseData[0];

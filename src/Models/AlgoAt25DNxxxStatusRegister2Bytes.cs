@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 
 using AlgoAdeAt25.AlgoAt25DNxxx;
@@ -15,11 +15,11 @@ using ViperExceptions;
 namespace AlgoAdeAt25.AlgoAt25DNxxx
 {
     [Serializable]
-    public class AlgoAt25DNxxxStatusRegister2Bytes : IRun, AlbeRo.Viper.DriverInterface.Driver.IOperation
+    public class AlgoAt25DNxxxStatusRegister2Bytes : IRun, DataIO.Viper.DriverInterface.Driver.IOperation
     {
         private IAlgoFpgaV04 _api;
         private AlgoAt25AlgorithmSettings _parms;
-        static protected readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
+        static protected readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         public bool Optional { get { return true; } }
         public string Name { get { return "Device Register Setup"; } }

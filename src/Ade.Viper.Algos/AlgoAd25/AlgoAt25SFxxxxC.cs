@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoDioBase.StdOperations;
 using AlgoApi;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using AlgoFoundation;
 using AlgoWinAt25;
 using AlgoAdeAt25.AlgoAt25EUxxxxA;
@@ -41,7 +41,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
 
             FactoryQeBitEnabled = true;
             At25StatusRegisterDefault = new byte[] { 0x00, 0x02, 0x40 };
-            aa = new byte[] { 0xFC, 0x7A, 0xE3 };
+            At25StatusRegisterMask = new byte[] { 0xFC, 0x7A, 0xE3 };
 
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             ClockSpeed = ClockFrequency.F026_MHz;
@@ -112,7 +112,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                 ChipId = ChipId,
                 BlankState = BlankState,
                 At25StatusRegisterDefault = At25StatusRegisterDefault,
-                At25StatusRegisterMask = aa,
+                At25StatusRegisterMask = At25StatusRegisterMask,
                 StatusRegisterCount = 3,
                 SecurityRegisterEraseEnabled = true
             };
@@ -164,7 +164,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             PreRegionOperations.Add(new AlgoAt25SFxxxxC_UnlockBlockMemoryProtect(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoAt25SFxxxxC_4ByteAddressMode(FpgaApiV04, Parameters));
 
-            PostRegionOperations.Add(new AlgoAt25StatusRegister3Bytes(FpgaApiV04, Parameters, (byte)(FactoryQeBitEnabled ? 0x02 : 0x00)));
+            PostRegionOperations.Add(new AlgoAt25StatusRegister3Bytes(FpgaApiV04, Parameters));
 
             EraseOperation = new AlgoAt25SFxxxxC_Erase(FpgaApiV04, Parameters);
         }
@@ -225,7 +225,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
 
             if (type == ExecutionFlowType.JobSettings)
             {
-                Parameters.JobOperation = opmode == (int)JobProcess.ProgramVerify ? JobOperation.JOB_OP_PROGRAM : JobOperation.JOB_OP_VERIFY;
+                Parameters.JobOperation = opmode == (int)JobProcess.ProgramVerify ? JobOperation.JobOperationProgram : JobOperation.JobOperationVerify;
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[0]));
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[1]));
@@ -233,7 +233,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                     queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[6]));
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[3]));
 
-                if (Parameters.JobOperation == JobOperation.JOB_OP_PROGRAM)
+                if (Parameters.JobOperation == JobOperation.JobOperationProgram)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[2]));
                     queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[4]));
@@ -265,7 +265,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             }
             else if (type == ExecutionFlowType.RegionSettings)
             {
-                Parameters.JobOperation = default(JobOperation);
+                Parameters.JobOperation = JobOperation.JobOperationRead;
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[0]));
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreUniqueProcessingOperation, PreRegionOperations[1]));
                 if (NumUserPages > 32768)
@@ -322,7 +322,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
         private IAlgoFpgaV04 _api;
         private AlgoAt25AlgorithmSettings _parms;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Inherited from IRun.The IRun interface dictates this property
@@ -435,7 +435,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
         private byte _clearValue2;
         private byte _clearValue3;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Inherited from IRun.The IRun interface dictates this property

@@ -176,10 +176,10 @@ namespace AlgoAdeAt25.AlgoAt25SL321
 
             if (type == ExecutionFlowType.Pgm)
             {
-                Parameters.JobOperation = jobOpt == 0 ? JobOperation.Pgm : JobOperation.Verify;
+                Parameters.JobOperation = jobOpt == 0 ? JobOperation.JobOperationProgram : JobOperation.JobOperationVerify;
 
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[0]));
-                if (Parameters.JobOperation == JobOperation.Pgm)
+                if (Parameters.JobOperation == JobOperation.JobOperationProgram)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[1]));
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[2]));
@@ -215,7 +215,7 @@ namespace AlgoAdeAt25.AlgoAt25SL321
             }
             else if (type == ExecutionFlowType.Bce)
             {
-                Parameters.JobOperation = JobOperation.ReadOnly;
+                Parameters.JobOperation = JobOperation.JobOperationRead;
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {

@@ -101,7 +101,7 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
     {
         switch (_parms.JobOperation)
         {
-            case JobOperation.Write:
+            case JobOperation.JobTypeProgramVerify:
                 {
                     Logger.Info("   DUT{0} - Programming and Verify - Device Register", _parms.DutId);
 
@@ -163,13 +163,13 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                     break;
                 }
 
-            case JobOperation.Verify:
+            case JobOperation.JobTypeVerify:
                 {
                     VerifyStatusRegister();
                     break;
                 }
 
-            case JobOperation.Read:
+            case JobOperation.JobTypeNone:
                 {
                     ReadStatusRegister();
                     break;
@@ -465,7 +465,7 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.JobTypeProgramVerify:
                     {
                         Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
 
@@ -533,13 +533,13 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                         break;
                     }
 
-                case JobOperation.Verify:
+                case JobOperation.JobTypeVerify:
                     {
                         VerifyStatusRegister();
                         break;
                     }
 
-                case JobOperation.Read:
+                case JobOperation.JobTypeNone:
                     {
                         ReadStatusRegister();
                         break;

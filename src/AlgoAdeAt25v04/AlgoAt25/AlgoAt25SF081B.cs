@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using AlgoApi;
 using AlgoDioBase;
+using StdOperations = AlgoDioBase.StdOperations;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
@@ -241,9 +242,9 @@ namespace AlgoAdeAt25.AlgoAt25SF081B {
                 PreRegionOperations[4], null));
 
             if (type == ExecutionFlowType.Run) {
-                Parameters.JobOperation = downloadMode == 0 ? JobOperation.LockRegs : JobOperation.DownloadOnly;
+                Parameters.JobOperation = downloadMode == 0 ? JobOperation.JobOperationProgram : JobOperation.JobOperationVerify;
 
-                if (Parameters.JobOperation == JobOperation.LockRegs) {
+                if (Parameters.JobOperation == JobOperation.JobOperationProgram) {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation,
                         PreRegionOperations[2], null));
 
@@ -286,7 +287,7 @@ namespace AlgoAdeAt25.AlgoAt25SF081B {
                     }
                 }
             } else if (type == ExecutionFlowType.Simulate) {
-                Parameters.JobOperation = JobOperation.Nop;
+                Parameters.JobOperation = JobOperation.JobOperationRead;
 
                 if (enabledRegions != null && enabledRegions.Length > 0) {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegions, null,

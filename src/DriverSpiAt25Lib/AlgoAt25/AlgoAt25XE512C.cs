@@ -221,7 +221,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
                   PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
                   PreRegionOperations.Add(new AlgoAt25XE512CReadUniqueId(FpgaApiV04, Parameters));
                   //To sanitize device - clear the status register
-                  PreRegionOperations.Add(new AlgoAt25XE512CClearStatusRegister(FpgaApiV04, Parameters, sr2cmd: 0, sr3cmd: 0));
+                  PreRegionOperations.Add(new AlgoAt25XE512CClearStatusRegister(FpgaApiV04, Parameters));
                   PostRegionOperations.Add(new AlgoAt25XE512CStatusRegister2Bytes(FpgaApiV04, Parameters));
 
 
@@ -235,7 +235,6 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
                         EraseOperation = new AlgoAt25XE512CErase(FpgaApiV04, Parameters);
                   }
                   
-                  base.Init();
             }
 
             /// <summary>

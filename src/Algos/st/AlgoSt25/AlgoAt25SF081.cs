@@ -6,8 +6,7 @@ using AlgoBase;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Newtonsoft.Json;
 

@@ -1,7 +1,7 @@
 using AlgoApi;
 using AlgoAdeAt25.AlgoAt25SF081;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 using System;
@@ -128,7 +128,7 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             return null;
         }
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 
     [Serializable]
@@ -260,7 +260,7 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             return null;
         }
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 
     [Serializable]
@@ -457,6 +457,6 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             return null;
         }
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

@@ -393,7 +393,7 @@ Status Register 3: S7 - S0
             int process = Convert.ToInt32(this.JobProcessEnum);
             if (type == ExecutionFlowType.Job)
             {
-                this.Parameters.JobOperation = process == 0 ? JobOperation.Read : JobOperation.Write;
+                this.Parameters.JobOperation = process == 0 ? JobOperation.WriteAndScan : JobOperation.VerifyMattr;
                 operations.Enqueue(new DriverOperation(
                         DriverOperationType.RunOperation,
                         this.PreRegionOperations[0],
@@ -410,7 +410,7 @@ Status Register 3: S7 - S0
                         null)
                         );
 
-                if (this.Parameters.JobOperation == JobOperation.Read)
+                if (this.Parameters.JobOperation == JobOperation.WriteAndScan)
                 {
                     operations.Enqueue(new DriverOperation(
                                 DriverOperationType.RunOperation,
@@ -481,7 +481,7 @@ Status Register 3: S7 - S0
             }
             else if (type == ExecutionFlowType.Run)
             {
-                this.Parameters.JobOperation = JobOperation.No;
+                this.Parameters.JobOperation = JobOperation.ReadAndScan;
 
                 operations.Enqueue(new DriverOperation(
                             DriverOperationType.RunOperation,

@@ -190,7 +190,6 @@ namespace AlgoAdeAt25
                 }
             }
             queue.Enqueue(new DriverOperation(DriverOperationType.OperationalQueue, PostRegionOperations[0]));
-            queue.Enqueue(new DriverOperation(DriverOperationType.OperationalQueue, PostRegionOperations[1]));
 
             return queue;
         }

@@ -42,7 +42,7 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
 
             Manufacturer = ManufacturerList.Adesto;
 
-            ReleaseStatus = Driver.DriverReleaseStatus.PreAlpha;
+            ReleaseStatus = DriverReleaseStatus.PreAlpha;
 
             AlgoTypeVersion = 1;
             Version = 0;
@@ -344,7 +344,7 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
 
             if (type == ExecutionFlowType.Execute)
             {
-                Parameters.JobOperation = jobProcessEnum == 0 ? JobOperation.WriteSecurityRegM0099 : JobOperation.WriteSecurityRegM0155;
+                Parameters.JobOperation = jobProcessEnum == 0 ? JobOperation.eProgram : JobOperation.eVerify;
 
                 #region Pre-Region Operations
 
@@ -355,7 +355,7 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
                 //PreRegionOperations[2] is only needed if the memory regions are > 64kbytes in size or the erase was called improperly with
                 // the status register bits by hardware. With that in mind, it is safer to call it explictly then to enable it by default, 
                 // in order to not cause unexpected results for a part that may not suffer the status register bit push by the hardware
-                if (Parameters.JobOperation == JobOperation.WriteSecurityRegM0099)
+                if (Parameters.JobOperation == JobOperation.eProgram)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.OperationRun, PreRegionOperations[2]));   // Clear Status Registers
 
@@ -407,7 +407,7 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
             }
             else if (type == ExecutionFlowType.Verify)
             {
-                Parameters.JobOperation = JobOperation.Idle;
+                Parameters.JobOperation = JobOperation.eReadback;
 
                 #region Pre-Region Operations for ExecutionFlowType.Verify
 
