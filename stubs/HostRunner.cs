@@ -95,7 +95,7 @@ namespace AlgoHost
             if (Algo.Validate(ref errors))
             {
                 Failure = "Settings refused: " + string.Join("; ", errors.Select(e => e.Message.Trim()));
-                Console.WriteLine(Failure);
+                Console.WriteLine("FAIL " + Failure);
                 return false;
             }
 
@@ -204,16 +204,23 @@ namespace AlgoHost
         {
             _current = operation.Name;
             operation.BeginRange(region, 0);
-            foreach (MultiSlice slice in Slices(buffer, region.SliceSizeBytes))
+            try
             {
-                operation.BeginWrite(slice);
-                Chip.TransferData(slice.Data);
-                operation.EndWrite(slice);
+                foreach (MultiSlice slice in Slices(buffer, region.SliceSizeBytes))
+                {
+                    operation.BeginWrite(slice);
+                    Chip.TransferData(slice.Data);
+                    operation.EndWrite(slice);
+                }
             }
-            if (operation is IConsumeDataV3 withCrcs)
-                withCrcs.EndRange(Array.Empty<int>());
-            else
-                operation.EndRange();
+            finally
+            {
+                // A range is closed even when a slice fails, so the device leaves any mode the range entered.
+                if (operation is IConsumeDataV3 withCrcs)
+                    withCrcs.EndRange(Array.Empty<int>());
+                else
+                    operation.EndRange();
+            }
         }
 
         private void Produce(IProduceData operation, IMemoryRegion region, byte[] buffer)
