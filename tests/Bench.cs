@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using AlgoHost;
+using Xunit;
+
+// The runs print to the console, which each test reads back: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlgoAdeAt25.Tests
 {
@@ -23,9 +27,23 @@ namespace AlgoAdeAt25.Tests
         public HostRunner Run(string command)
         {
             HostRunner runner = HostRunner.Parse($"{command} --chip {Chip}".Split(' ', StringSplitOptions.RemoveEmptyEntries));
-            runner.Run();
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                runner.Run();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Output = output.ToString();
             return runner;
         }
+
+        /// <summary>What the last run printed.</summary>
+        public string Output { get; private set; }
 
         public static byte[] Data(int length, int seed)
         {
