@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -16,6 +17,8 @@ namespace AlgoAdeAt25.Tests
             { "AlgoAt25XE512C", "Program", "Read", 1 }, { "AlgoAt25DNxxx", "Execute", "Verify", 1 }, { "AlgoAt25FF161A", "Normal", "EmergencyRamp", 3 },
         };
 
+        public static IEnumerable<object[]> JobFlows => Algorithms.Select(row => new[] { row[0], row[1], row[3] });
+
         private static byte[] RegionData(int region, int seed = 0) => Bench.Data(region == 0 ? 1000 : 64, seed + region);
 
         private static string DataRegions(Bench bench, int regions, int seed = 0)
@@ -30,8 +33,8 @@ namespace AlgoAdeAt25.Tests
             return command;
         }
 
-        [Theory, MemberData(nameof(Algorithms))]
-        public void ProgramAndVerify_LeavesTheDataAndRegistersOnTheChip(string algorithm, string jobFlow, string readFlow, int regions)
+        [Theory, MemberData(nameof(JobFlows))]
+        public void ProgramAndVerify_LeavesTheDataAndRegistersOnTheChip(string algorithm, string jobFlow, int regions)
         {
             using var bench = new Bench();
 
@@ -43,8 +46,8 @@ namespace AlgoAdeAt25.Tests
             Assert.Equal(0x80, run.Chip.StatusRegisters[0]);
         }
 
-        [Theory, MemberData(nameof(Algorithms))]
-        public void VerifyOnly_PassesOnTheProgrammedChip_FailsOnOtherData(string algorithm, string jobFlow, string readFlow, int regions)
+        [Theory, MemberData(nameof(JobFlows))]
+        public void VerifyOnly_PassesOnTheProgrammedChip_FailsOnOtherData(string algorithm, string jobFlow, int regions)
         {
             using var bench = new Bench();
             Program(bench, algorithm, jobFlow, regions);
