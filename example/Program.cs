@@ -15,7 +15,7 @@ try
 {
     return HostRunner.Parse(args).Run() ? 0 : 1;
 }
-catch (ArgumentException e)
+catch (Exception e) when (e is ArgumentException or FormatException)
 {
     Console.Error.WriteLine(e.Message);
     return 1;
