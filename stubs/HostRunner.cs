@@ -241,7 +241,7 @@ namespace AlgoHost
             for (long first = 0; first < total; first += SlicesPerTransfer)
             {
                 long count = Math.Min(SlicesPerTransfer, total - first);
-                yield return new MultiSlice(first, count, buffer.Skip((int)(first * sliceSize)).Take((int)(count * sliceSize)).ToArray());
+                yield return new MultiSlice(first, count, buffer[(int)(first * sliceSize)..(int)((first + count) * sliceSize)]);
             }
         }
 
