@@ -915,7 +915,7 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
             //--------------------------------------------------------------
 
             const uint cIdAddress = 0x77;
-            var cReadIDCommand    = new SQspiCommandParameters("Read Unique ID",cIdAddress,0x01,0x01,0x01,0x03, 0, 0x00);
+            var cReadIDCommand    = new SQspiCommandParameters("Read Unique ID",cIdAddress,0x01,0x01,0x01,0x03, 0, 0x10);
 
             //Read 64 bytes of unique id
             _api.ReadDataFifo(cReadIDCommand, 0x40, 0x01, 0x40, 
