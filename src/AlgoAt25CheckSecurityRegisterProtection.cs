@@ -50,16 +50,16 @@ namespace AlgoAdeAt25
         {
             var OtpDataFlags = _parms.Ref.OtpDataFlags;
             var result = _api.ReadSpecialData(0x35, 0x01, 10, 0);
-            byte outputdata1 = 0x08;
+            byte lockBit = 0x08;
             for (int i = 0; i < 3; i++) // only 3 OTP region  
             {
-                if ((OtpDataFlags & outputdata1) != 0 && ((result.ResponseData[0] & outputdata1) != 0))
+                if ((OtpDataFlags & lockBit) != 0 && ((result.ResponseData[0] & lockBit) != 0))
                 {
                     throw new ViperException(ErrorCodes.PreProgramSecurityCheck,
                         string.Format("One or more programming enabled Security Register is already protected - Programming enabled Security Register: 0x{0:X2} - LB 3-1 (Bit13-11):0x{1:X2} ",
                                          OtpDataFlags, result.ResponseData[0]));
                 }
-                outputdata1 <<= 0x01;
+                lockBit <<= 0x01;
             }
         }
 

@@ -85,18 +85,18 @@ namespace AlgoAdeAt25
 
             public void BeginWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = _api.BeginWriteData(_writeCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
-                if (ah.Fail)
+                spiApiResponse response = _api.BeginWriteData(_writeCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.DeviceProgramFail, string.Format("Address: {0} - {1}", slice.SliceOffset, ah.ResponseString));
+                    throw new ViperException(ErrorCodes.DeviceProgramFail, string.Format("Address: {0} - {1}", slice.SliceOffset, response.ResponseString));
                 }
             }
             public void EndWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = this._api.EndVerifyData(9000);
-                if (ah.Fail)
+                spiApiResponse response = this._api.EndVerifyData(9000);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.DeviceProgramFail, string.Format("Program {0} - Status:0x{1:X8}", ah.ResponseString, ah.ResponseValue));
+                    throw new ViperException(ErrorCodes.DeviceProgramFail, string.Format("Program {0} - Status:0x{1:X8}", response.ResponseString, response.ResponseValue));
                 }
             }
             public void EndRange()
@@ -183,18 +183,18 @@ namespace AlgoAdeAt25
             }
             public void BeginWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
-                if (ah.Fail)
+                spiApiResponse response = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.DeviceVerifyFail, string.Format("Page: {0} - {1}", slice.SliceOffset, ah.ResponseString));
+                    throw new ViperException(ErrorCodes.DeviceVerifyFail, string.Format("Page: {0} - {1}", slice.SliceOffset, response.ResponseString));
                 }
             }
             public void EndWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = _api.EndVerifyData(9000);
-                if (ah.Fail)
+                spiApiResponse response = _api.EndVerifyData(9000);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.DeviceVerifyFail, string.Format("Verify {0}", ah.ResponseString));
+                    throw new ViperException(ErrorCodes.DeviceVerifyFail, string.Format("Verify {0}", response.ResponseString));
                 }
             }
             public void EndRange()
@@ -313,18 +313,18 @@ namespace AlgoAdeAt25
 
             public void BeginWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
-                if (ah.Fail)
+                spiApiResponse response = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset), (uint)_parms.OtpPageSize);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.BlankCheckFail, string.Format("Page: {0} - {1}", slice.SliceOffset, ah.ResponseString));
+                    throw new ViperException(ErrorCodes.BlankCheckFail, string.Format("Page: {0} - {1}", slice.SliceOffset, response.ResponseString));
                 }
             }
             public void EndWrite(IMultiSlice slice)
             {
-                spiApiResponse ah = _api.EndVerifyData(9000);
-                if (ah.Fail)
+                spiApiResponse response = _api.EndVerifyData(9000);
+                if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.BlankCheckFail, string.Format("Blank Check {0}", ah.ResponseString));
+                    throw new ViperException(ErrorCodes.BlankCheckFail, string.Format("Blank Check {0}", response.ResponseString));
                 }
             }
             public void EndRange()

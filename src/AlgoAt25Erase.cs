@@ -81,10 +81,10 @@ namespace AlgoAdeAt25
             {
                 SQspiCommandParameters EraseParameters = new SQspiCommandParameters("Erase Security Register", 0x44, 1, 1, 1, 3, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
                 var result = _api.ReadSpecialData(0x35, 0x01, 0x0A, 0);
-                byte outputdata1 = 0x08;
+                byte lockBit = 0x08;
                 for (uint i = 1; i < 4; i++)
                 {
-                    if ((result.ResponseData[0] & outputdata1) == 0)
+                    if ((result.ResponseData[0] & lockBit) == 0)
                     {
                         uint StAddr = i * 0x1000u;  //One erase starting at 4k boundaries.  
                         _api.EraseDevice(EraseParameters, 1, 0x1000u, StAddr, 0x1000u);
@@ -94,7 +94,7 @@ namespace AlgoAdeAt25
                             throw new ViperException(ErrorCodes.DriverError, string.Format(" {0} at address 0x{1:X} ", response.ResponseString, StAddr));
                         }
                     }
-                    outputdata1 <<= 1;
+                    lockBit <<= 1;
                 }
             }
         }

@@ -65,8 +65,8 @@ namespace AlgoAdeAt25
 
         public void Run()
         {
-            byte[] _readUniqueIdCommand = { 0x4B, 0x00, 0x00, 0x00, 0x00 };
-            apiResponseDetails resp = _api.ReadSpecialMemory(_readUniqueIdCommand, 8, 4, 8, 1);
+            byte[] readUniqueIdCommand = { 0x4B, 0x00, 0x00, 0x00, 0x00 };
+            apiResponseDetails resp = _api.ReadSpecialMemory(readUniqueIdCommand, 8, 4, 8, 1);
 
             Logger.Info(_api.CreateStringFromBuffer("Unique ID from device: ", resp.ResponseData));
 

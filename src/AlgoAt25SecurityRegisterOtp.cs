@@ -98,19 +98,19 @@ namespace AlgoAdeAt25
 
         public void BeginWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = _api.BeginWriteData(_writeCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)(slice.SliceOffset + this._memOffset));
-            if (ah.Fail)
+            spiApiResponse response = _api.BeginWriteData(_writeCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)(slice.SliceOffset + this._memOffset));
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.DeviceProgramFail, String.Format("{0} Program - Address: {1} - {2}", _regionName, slice.SliceOffset, ah.ResponseString));
+                throw new ViperException(ErrorCodes.DeviceProgramFail, String.Format("{0} Program - Address: {1} - {2}", _regionName, slice.SliceOffset, response.ResponseString));
             }
         }
 
         public void EndWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = this._api.EndVerifyData(9000);
-            if (ah.Fail)
+            spiApiResponse response = this._api.EndVerifyData(9000);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.DeviceProgramFail, String.Format("{0} Program {1} - Status:0x{2:X8}", _regionName, ah.ResponseString, ah.ResponseValue));
+                throw new ViperException(ErrorCodes.DeviceProgramFail, String.Format("{0} Program {1} - Status:0x{2:X8}", _regionName, response.ResponseString, response.ResponseValue));
             }
         }
 
@@ -221,18 +221,18 @@ namespace AlgoAdeAt25
         }
         public void BeginWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset));
-            if (ah.Fail)
+            spiApiResponse response = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset));
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.DeviceVerifyFail, String.Format("{0} Verify - Page: {1} - {2}", _regionName, slice.SliceOffset, ah.ResponseString));
+                throw new ViperException(ErrorCodes.DeviceVerifyFail, String.Format("{0} Verify - Page: {1} - {2}", _regionName, slice.SliceOffset, response.ResponseString));
             }
         }
         public void EndWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = this._api.EndVerifyData(9000);
-            if (ah.Fail)
+            spiApiResponse response = this._api.EndVerifyData(9000);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.DeviceVerifyFail, String.Format("{0} Verify {1}", _regionName, ah.ResponseString));
+                throw new ViperException(ErrorCodes.DeviceVerifyFail, String.Format("{0} Verify {1}", _regionName, response.ResponseString));
             }
         }
         public void EndRange()
@@ -363,18 +363,18 @@ namespace AlgoAdeAt25
 
         public void BeginWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset));
-            if (ah.Fail)
+            spiApiResponse response = _api.BeginVerifyData(_readCommand, (uint)slice.NumberOfSlices, (uint)_parms.OtpPageSize, (uint)SliceSize, (uint)(slice.SliceOffset + _memOffset));
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.BlankCheckFail, String.Format("{0} BlankCheck - Page: {1} - {2}", _regionName, slice.SliceOffset, ah.ResponseString));
+                throw new ViperException(ErrorCodes.BlankCheckFail, String.Format("{0} BlankCheck - Page: {1} - {2}", _regionName, slice.SliceOffset, response.ResponseString));
             }
         }
         public void EndWrite(IMultiSlice slice)
         {
-            spiApiResponse ah = _api.EndVerifyData(9000);
-            if (ah.Fail)
+            spiApiResponse response = _api.EndVerifyData(9000);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.BlankCheckFail, String.Format("{0} BlankCheck {1}", _regionName, ah.ResponseString));
+                throw new ViperException(ErrorCodes.BlankCheckFail, String.Format("{0} BlankCheck {1}", _regionName, response.ResponseString));
             }
         }
         public void EndRange()

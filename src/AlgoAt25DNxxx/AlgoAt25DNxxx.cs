@@ -175,9 +175,9 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
             var strCmdInfoWritePageProg = new SQspiCommandParameters(        
                "Write Information Row", 0x9B, 1, 1, 1, 3, 0, 0, 0x05, 0x06, 0xFC, 0x00, 0xFF);
 
-            var smdr = new Dictionary<string, string>(); //define security register as a MemoryRegion
+            var securityRegisterProperties = new Dictionary<string, string>(); //define security register as a MemoryRegion
 
-            SecurityRegister = new AlgoAt25SecurityRegisterOtp("Security Register", 1, smdr, FpgaApiV04, Parameters, strCmdReadSecurityReg, strCmdInfoWritePageProg, 16);
+            SecurityRegister = new AlgoAt25SecurityRegisterOtp("Security Register", 1, securityRegisterProperties, FpgaApiV04, Parameters, strCmdReadSecurityReg, strCmdInfoWritePageProg, 16);
 
             MemoryRegions.Add(SecurityRegister);
 
@@ -914,8 +914,8 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
             // Read unique ID from the device
             //--------------------------------------------------------------
 
-            const uint cIdAddress = 0x77;
-            var cReadIDCommand    = new SQspiCommandParameters("Read Unique ID",cIdAddress,0x01,0x01,0x01,0x03, 0, 0x10);
+            const uint cReadIdInstruction = 0x77;
+            var cReadIDCommand    = new SQspiCommandParameters("Read Unique ID",cReadIdInstruction,0x01,0x01,0x01,0x03, 0, 0x10);
 
             //Read 64 bytes of unique id
             _api.ReadDataFifo(cReadIDCommand, 0x40, 0x01, 0x40, 

@@ -343,25 +343,25 @@ Status Register 3: S7 - S0
             //{BLOG} 4 byte Byte-Al-Once programming blow count.  HEX representation of decimal number.
             //{FAILS} A string with comma separated descriptions for each failure.
 
-            string s1 = String.Format("{0:X2}", this.DutId);
-            string s2 = String.Format("{0:X2}", Parameters.ChipId[0]);
-            string s3 = String.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
-            string s4 = this.FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
-            string s5 = this.FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterBeforeProgramming); //Buffer Before --> Register Before
-            string s6 = this.FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterAfterProgramming); //Buffer After --> Register After
-            string s7 = String.Format("{0:X8}", Parameters.ProgrammedBytes);
+            string dutId = String.Format("{0:X2}", this.DutId);
+            string manufacturerId = String.Format("{0:X2}", Parameters.ChipId[0]);
+            string spiId = String.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
+            string uniqueId = this.FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+            string statusRegisterBefore = this.FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterBeforeProgramming); //Buffer Before --> Register Before
+            string statusRegisterAfter = this.FpgaApi.CreateStringFromBuffer("", Parameters.StatusRegisterAfterProgramming); //Buffer After --> Register After
+            string programmedBytes = String.Format("{0:X8}", Parameters.ProgrammedBytes);
 
             int length = Parameters.StatusRegisterCount * 3;
 
             var statusRegisters = new
             {
-                DID = s1.TrimEnd(' '),
-                MID = s2.TrimEnd(' '),
-                SPIID = s3.TrimEnd(' '),
-                UID = s4.Substring(0, 48).TrimEnd(' '),
-                SREG_BEFORE = s5.Substring(0, length).TrimEnd(' '),
-                SREG_AFTER = s6.Substring(0, length).TrimEnd(' '),
-                BLOG = s7.TrimEnd(' '),
+                DID = dutId.TrimEnd(' '),
+                MID = manufacturerId.TrimEnd(' '),
+                SPIID = spiId.TrimEnd(' '),
+                UID = uniqueId.Substring(0, 48).TrimEnd(' '),
+                SREG_BEFORE = statusRegisterBefore.Substring(0, length).TrimEnd(' '),
+                SREG_AFTER = statusRegisterAfter.Substring(0, length).TrimEnd(' '),
+                BLOG = programmedBytes.TrimEnd(' '),
                 FAILS = Parameters.Failures.TrimEnd(' '),
             };
 
@@ -677,13 +677,13 @@ Status Register 3: S7 - S0
                 0x0,
                 0xFFFFFFFF);
 
-            var statusValue = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { this._clearValue1, this._clearValue2 }, true, true);
+            var writeResponse = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { this._clearValue1, this._clearValue2 }, true, true);
             
-            if (statusValue.Fail)
+            if (writeResponse.Fail)
             {
                 throw new ViperException(
                     ErrorCodes.OperationFailed, 
-                    $"Failed to clear Status Register 1 or 2 - Status:0x{statusValue.ResponseValue:X8} - {statusValue.ResponseString}");
+                    $"Failed to clear Status Register 1 or 2 - Status:0x{writeResponse.ResponseValue:X8} - {writeResponse.ResponseString}");
             }
 
             // To ensure the status register1 and status register2 are cleared (All bits are 0) and
@@ -700,9 +700,9 @@ Status Register 3: S7 - S0
                 0, 
                 0);
             
-            var bStatusRegister1 = _api.ReadDataFifo(readStatus, 0, 1, 2, out byte[] statusRegister1);
+            var readResponse1 = _api.ReadDataFifo(readStatus, 0, 1, 2, out byte[] statusRegister1);
             
-            if (bStatusRegister1.Fail)
+            if (readResponse1.Fail)
             {
                 throw new ViperException(ErrorCodes.ComFailure, "Failed to Read Status Register 1");
             }
@@ -724,9 +724,9 @@ Status Register 3: S7 - S0
                 0, 
                 0);
             
-            var bStatusRegister2 = _api.ReadDataFifo(readStatus, 0, 1, 2, out byte[] statusRegister2);
+            var readResponse2 = _api.ReadDataFifo(readStatus, 0, 1, 2, out byte[] statusRegister2);
             
-            if (bStatusRegister2.Fail)
+            if (readResponse2.Fail)
             {
                 throw new ViperException(ErrorCodes.ComFailure, "Failed to Read Status Register 2");
             }
@@ -742,18 +742,18 @@ Status Register 3: S7 - S0
             if (this._clearCount > 2)
             {
                 cmdParms = new SQspiCommandParameters("Write Status Register 3", 0x11, CmdMode.Single, AddrMode.Single, DataMode.Single, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
-                statusValue = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { this._clearValue3 }, true, true);
-                if (statusValue.Fail)
+                writeResponse = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { this._clearValue3 }, true, true);
+                if (writeResponse.Fail)
                 {
-                    throw new ViperException(ErrorCodes.OperationFailed, $"Failed to clear Status Register 3 - Status:0x{statusValue.ResponseValue:X8} - {statusValue.ResponseString}");
+                    throw new ViperException(ErrorCodes.OperationFailed, $"Failed to clear Status Register 3 - Status:0x{writeResponse.ResponseValue:X8} - {writeResponse.ResponseString}");
                 }
 
                 // Read Status Register 3 and compare
 
                 readStatus = new SQspiCommandParameters("Read Status Register 3", 0x15, CmdMode.Single, AddrMode.Single, DataMode.Single, 0, 0, 0);
-                var bStatusRegister3 = _api.ReadDataFifo(readStatus, 0, 1, 1, out byte[] statusRegister3);
+                var readResponse3 = _api.ReadDataFifo(readStatus, 0, 1, 1, out byte[] statusRegister3);
 
-                if (bStatusRegister3.Fail)
+                if (readResponse3.Fail)
                 {
                     throw new ViperException(ErrorCodes.ComFailure, "Failed to Read Status Register 3");
                 }

@@ -111,16 +111,16 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
             SQspiCommandParameters writeSRCommandParams = new SQspiCommandParameters("Write Information Row", 0x9B, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
             // Information Row (OTP)
-            Dictionary<string, string> keyValues4 = new Dictionary<string, string>();
-            SecurityRegister1 = new AlgoAt25SecurityRegisterOtp("Security Register 1", 1, keyValues4, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 1);
+            Dictionary<string, string> securityRegisterProperties = new Dictionary<string, string>();
+            SecurityRegister1 = new AlgoAt25SecurityRegisterOtp("Security Register 1", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 1);
             MemoryRegions.Add(SecurityRegister1);
 
             // Security Register 2
-            SecurityRegister2 = new AlgoAt25SecurityRegisterOtp("Security Register 2", 1, keyValues4, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 2);
+            SecurityRegister2 = new AlgoAt25SecurityRegisterOtp("Security Register 2", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 2);
             MemoryRegions.Add(SecurityRegister2);
 
             // Security Register 3
-            SecurityRegister3 = new AlgoAt25SecurityRegisterOtp("Security Register 3", 1, keyValues4, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 3);
+            SecurityRegister3 = new AlgoAt25SecurityRegisterOtp("Security Register 3", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSRCommandParams, writeSRCommandParams, 3);
             MemoryRegions.Add(SecurityRegister3);
 
             // Power Up

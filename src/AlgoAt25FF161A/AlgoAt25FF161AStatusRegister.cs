@@ -106,8 +106,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                     Logger.Info("   DUT{0} - Programming and Verify - Device Register", _parms.DutId);
 
                     // Write to Volatile Register Status 3
-                    SQspiCommandParameters _cPar = new SQspiCommandParameters("Write Status Register 3", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                    spiApiResponse response = _api.WriteRegister( _cPar,0x300u + StatusReg3 , 2);
+                    SQspiCommandParameters writeCommand = new SQspiCommandParameters("Write Status Register 3", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                    spiApiResponse response = _api.WriteRegister( writeCommand,0x300u + StatusReg3 , 2);
                     if (response.Fail)
                     {
                         // Insert Fail Description below in formated string 
@@ -116,8 +116,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                     }
                      
                     // Write to Volatile Register Status 4
-                    _cPar = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                    response = _api.WriteRegister(_cPar, 0x400u + StatusReg4, 2);
+                    writeCommand = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                    response = _api.WriteRegister(writeCommand, 0x400u + StatusReg4, 2);
                     if (response.Fail)
                     {
                         // Insert Fail Description below in formated string 
@@ -127,8 +127,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
 
 
                     // Write to Volatile Register Status 5
-                    _cPar = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                    response = _api.WriteRegister(_cPar, 0x500u + StatusReg5, 2);
+                    writeCommand = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                    response = _api.WriteRegister(writeCommand, 0x500u + StatusReg5, 2);
                     if (response.Fail)
                     {
                         // Insert Fail Description below in formated string 
@@ -139,8 +139,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
 
 
                     // Write to Volatile Register Status 1
-                    _cPar = new SQspiCommandParameters("Write Status Register 1", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                    response = _api.WriteRegister(_cPar, 0x100u + StatusReg1, 2);
+                    writeCommand = new SQspiCommandParameters("Write Status Register 1", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                    response = _api.WriteRegister(writeCommand, 0x100u + StatusReg1, 2);
                     if (response.Fail)
                     {
                         // Insert Fail Description below in formated string 
@@ -149,8 +149,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                     }
 
                     // Write to Volatile Register Status 2
-                    _cPar = new SQspiCommandParameters("Write Status Register 2", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                    response = _api.WriteRegister(_cPar, 0x200u + StatusReg2, 2);
+                    writeCommand = new SQspiCommandParameters("Write Status Register 2", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                    response = _api.WriteRegister(writeCommand, 0x200u + StatusReg2, 2);
                     if (response.Fail)
                     {
                         // Insert Fail Description below in formated string 
@@ -470,16 +470,16 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                         Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
 
                         // Write to Volatile Register Status 3
-                        SQspiCommandParameters _cPar = new SQspiCommandParameters("Write Status Register 3", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        spiApiResponse response = _api.WriteRegister(_cPar, 0x300u + StatusReg3, 2);
+                        SQspiCommandParameters writeCommand = new SQspiCommandParameters("Write Status Register 3", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        spiApiResponse response = _api.WriteRegister(writeCommand, 0x300u + StatusReg3, 2);
                         if (response.Fail)
                         {
                             throw new ViperException(ErrorCodes.ILead, string.Format(" Failed to write Status Register 3 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
                         }
 
                         // Write to Volatile Register Status 4
-                        _cPar = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        response = _api.WriteRegister(_cPar, 0x400u + StatusReg4, 2);
+                        writeCommand = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        response = _api.WriteRegister(writeCommand, 0x400u + StatusReg4, 2);
                         if (response.Fail)
                         {
                             // Insert Fail Description below in formated string 
@@ -489,8 +489,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
 
 
                         // Write to Volatile Register Status 5
-                        _cPar = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        response = _api.WriteRegister(_cPar, 0x500u + StatusReg5, 2);
+                        writeCommand = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        response = _api.WriteRegister(writeCommand, 0x500u + StatusReg5, 2);
                         if (response.Fail)
                         {
                             // Insert Fail Description below in formated string 
@@ -499,8 +499,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                         }
 
                         // Write to Volatile Register Status 6
-                        _cPar = new SQspiCommandParameters("Write Status Register 6", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        response = _api.WriteRegister(_cPar, 0x600u + StatusReg6, 2);
+                        writeCommand = new SQspiCommandParameters("Write Status Register 6", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        response = _api.WriteRegister(writeCommand, 0x600u + StatusReg6, 2);
                         if (response.Fail)
                         {
                             // Insert Fail Description below in formated string 
@@ -509,8 +509,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                         }
 
                         // Write to Volatile Register Status 1
-                        _cPar = new SQspiCommandParameters("Write Status Register 1", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        response = _api.WriteRegister(_cPar, 0x100u + StatusReg1, 2);
+                        writeCommand = new SQspiCommandParameters("Write Status Register 1", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        response = _api.WriteRegister(writeCommand, 0x100u + StatusReg1, 2);
                         if (response.Fail)
                         {
                             // Insert Fail Description below in formated string 
@@ -519,8 +519,8 @@ namespace AlgoAdeAt25.AlgoAt25FF161A
                         }
 
                         // Write to Volatile Register Status 2
-                        _cPar = new SQspiCommandParameters("Write Status Register 2", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
-                        response = _api.WriteRegister(_cPar, 0x200u + StatusReg2, 2);
+                        writeCommand = new SQspiCommandParameters("Write Status Register 2", 0x71, 1, 1, 1, 0, 0, 0, 0x5, 6, uint.MaxValue - 3, 0, uint.MaxValue);
+                        response = _api.WriteRegister(writeCommand, 0x200u + StatusReg2, 2);
                         if (response.Fail)
                         {
                             // Insert Fail Description below in formated string 

@@ -169,9 +169,9 @@ namespace AlgoAdeAt25.AlgoAt25SF081
         public override string CollectDeviceInfo()
         {
             var jsonOne = new AlgoAt25Info();
-            var temp = new AlgoAt25Info();
-            var _deviceAt = new { dataOne = jsonOne, data = temp };
-            return JsonConvert.SerializeObject(_deviceAt);
+            var info = new AlgoAt25Info();
+            var deviceInfo = new { dataOne = jsonOne, data = info };
+            return JsonConvert.SerializeObject(deviceInfo);
         }
 
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)

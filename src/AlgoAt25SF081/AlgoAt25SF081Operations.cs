@@ -378,12 +378,12 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             byte[] readBytes;
             _api.ReadDataFifo(readSrCmd, 0, 1, 1, out readBytes);
 
-            var expectedView1 = (byte)(readBytes[0] & _parms.At25StatusRegisterMask[0]);
+            var actualStatus1 = (byte)(readBytes[0] & _parms.At25StatusRegisterMask[0]);
 
-            if (StatusReg1 != expectedView1)
+            if (StatusReg1 != actualStatus1)
                 throw new ViperException(ErrorCodes.InvalidResponse,
                     String.Format("Status Register1 - Bit:[7-0] - Expected:0x{0:X} - Actual:0x{1:X} ",
-                        StatusReg1, expectedView1));
+                        StatusReg1, actualStatus1));
 
             readSrCmd = new SQspiCommandParameters
                 ("Read Status Register 2",
@@ -393,12 +393,12 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                     
             _api.ReadDataFifo(readSrCmd, 0, 1, 1, out readBytes);
 
-            var expectedView2 = (byte)(readBytes[0] & _parms.At25StatusRegisterMask[1]);
+            var actualStatus2 = (byte)(readBytes[0] & _parms.At25StatusRegisterMask[1]);
 
-            if (StatusReg2 != expectedView2)
+            if (StatusReg2 != actualStatus2)
                 throw new ViperException(ErrorCodes.InvalidResponse,
                    String.Format("Status Register2 - Bit:[15-8] - Expected:0x{0:X} - Actual:0x{1:X} ",
-                   StatusReg2, expectedView2));
+                   StatusReg2, actualStatus2));
         }
 
         public bool Validate(

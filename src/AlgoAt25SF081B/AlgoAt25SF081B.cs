@@ -151,19 +151,19 @@ namespace AlgoAdeAt25.AlgoAt25SF081B {
 
             var readSecurityRegisterParameters = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 0x01,
                 0x01, 0x01, 0x03, 0x00, 0x08);
-            var readWriteInformationRow = new SQspiCommandParameters("Write Information Row", 0x42, 0x01, 0x01, 0x01,
+            var writeInformationRow = new SQspiCommandParameters("Write Information Row", 0x42, 0x01, 0x01, 0x01,
                 0x03, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
             var dictionarySecurityRegister = new Dictionary<string, string>();
             SecurityRegister1 = new AlgoAt25SecurityRegisterOtp("Security Register 1", 1, dictionarySecurityRegister,
-                FpgaApiV04, Parameters, readSecurityRegisterParameters, readWriteInformationRow, 0x10);
+                FpgaApiV04, Parameters, readSecurityRegisterParameters, writeInformationRow, 0x10);
             MemoryRegions.Add(SecurityRegister1);
 
             SecurityRegister2 = new AlgoAt25SecurityRegisterOtp("Security Register 2", 1, dictionarySecurityRegister,
-                FpgaApiV04, Parameters, readSecurityRegisterParameters, readWriteInformationRow, 0x20);
+                FpgaApiV04, Parameters, readSecurityRegisterParameters, writeInformationRow, 0x20);
             MemoryRegions.Add(SecurityRegister2);
 
             SecurityRegister3 = new AlgoAt25SecurityRegisterOtp("Security Register 3", 1, dictionarySecurityRegister,
-                FpgaApiV04, Parameters, readSecurityRegisterParameters, readWriteInformationRow, 0x30);
+                FpgaApiV04, Parameters, readSecurityRegisterParameters, writeInformationRow, 0x30);
             MemoryRegions.Add(SecurityRegister3);
 
             PowerUp = new StdOperations.PowerUpOperation(FpgaApiV04, Parameters);

@@ -194,9 +194,9 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                 STATUS = Parameters.Failures.TrimEnd(' '),
             };
 
-            var _DUTSpecific = new { };
+            var dutSpecific = new { };
 
-            var obj = new { CLS1_1 = all, S_1_1 = _DUTSpecific };
+            var obj = new { CLS1_1 = all, S_1_1 = dutSpecific };
 
             string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(obj);
 

@@ -134,11 +134,11 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             byte[] statRegResults;
             var success = _apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults);
 
-            Byte LB2Bit = 0x08;
+            Byte lockBit = 0x08;
 
             for (i = 1; i < 4; i++)
             {
-                if ((statRegResults[0] & LB2Bit) == 0)
+                if ((statRegResults[0] & lockBit) == 0)
                 {
                     uint deviceAddress = i * 1024 * 4;
                     _apiV04.EraseDevice(cmd, 1, 1024 * 4, deviceAddress, 4 * 1024);
@@ -149,7 +149,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                         throw new ViperException(ErrorCodes.FailedToEraseDevice, string.Format(" {0} at address 0x{1:X} ", endVerifyrsp.ResponseString, deviceAddress));
                     }
                 }
-                LB2Bit <<= 1;
+                lockBit <<= 1;
             }
         }
 

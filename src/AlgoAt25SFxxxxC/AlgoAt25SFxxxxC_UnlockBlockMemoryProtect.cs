@@ -103,13 +103,13 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             // Bit 2 of Status Register 3 is the Write Protect Selection bit. WPS = 1 selects individual block protection, so a global unlock is needed.
             if (((dat_in[0]>>2) & 0x01) == 1)
             {
-                AlgoApi.SQspiCommandParameters WPS_cmd = new AlgoApi.SQspiCommandParameters("Global Block Unlock", 152, 1, 0, 0, 0, 0, 0, 5, 6, 0xfe, 0, 0xff);
-                if (_api.WriteCmdFifoData(WPS_cmd, 0, new byte[] { }, true, true).Fail)
+                AlgoApi.SQspiCommandParameters globalUnlockCmd = new AlgoApi.SQspiCommandParameters("Global Block Unlock", 152, 1, 0, 0, 0, 0, 0, 5, 6, 0xfe, 0, 0xff);
+                if (_api.WriteCmdFifoData(globalUnlockCmd, 0, new byte[] { }, true, true).Fail)
                 {
                     throw new ViperException(ErrorCodes.FailedToWriteData, "Failed to Send Global Block Unlock Command");
                 }
-                AlgoApi.SQspiCommandParameters WPS_WE = new AlgoApi.SQspiCommandParameters("Write Disable", 4, 1, 0, 0, 0, 0, 0, 5, 6, 0xfc, 0, 0xff);
-                if (_api.WriteCmdFifoData(WPS_WE, 0, new byte[] { }, false, true).Fail)
+                AlgoApi.SQspiCommandParameters writeDisableCmd = new AlgoApi.SQspiCommandParameters("Write Disable", 4, 1, 0, 0, 0, 0, 0, 5, 6, 0xfc, 0, 0xff);
+                if (_api.WriteCmdFifoData(writeDisableCmd, 0, new byte[] { }, false, true).Fail)
                 {
                     throw new ViperException(ErrorCodes.FailedToWriteData, "Failed to Write Disable");
                 }

@@ -100,13 +100,13 @@ namespace AlgoAdeAt25.AlgoAt25SL321
             /// Setup the OpSet for serial flash
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
             // Fast Read Dual Output setup - 0x3B
-            SQspiCommandParameters fastRead4Dio = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            SQspiCommandParameters fastReadDual = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
 
             // Fast Read Quad Output setup - 0x6B
-            SQspiCommandParameters fastRead4Qio = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            SQspiCommandParameters fastReadQuad = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
 
             // Program Fast Quad page
-            SQspiCommandParameters program4Qio = new SQspiCommandParameters("Page Programming Quad", 0x33, 1, 4, 4, 3, 0, 0, 0x05, 6, 0xFC, 0, 0xFF);
+            SQspiCommandParameters programQuad = new SQspiCommandParameters("Page Programming Quad", 0x33, 1, 4, 4, 3, 0, 0, 0x05, 6, 0xFC, 0, 0xFF);
 
             /// Setup the driver operations specific to the algo hardware
             Parameters = new AlgoAt25AlgorithmSettings(this)
@@ -130,11 +130,11 @@ namespace AlgoAdeAt25.AlgoAt25SL321
             };
 
             Dictionary<string, string> metaDataF = new Dictionary<string, string>();
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, metaDataF, FpgaApiV04, Parameters, fastRead4Dio, fastRead4Qio, program4Qio);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, metaDataF, FpgaApiV04, Parameters, fastReadDual, fastReadQuad, programQuad);
             MemoryRegions.Add(FlashCrc32);
 
             Dictionary<string, string> metaData = new Dictionary<string, string>();
-            Otp = new AlgoAt25SL321Otp("4k OTP Area", 2, metaData, FpgaApiV04, Parameters, fastRead4Dio, program4Qio);
+            Otp = new AlgoAt25SL321Otp("4k OTP Area", 2, metaData, FpgaApiV04, Parameters, fastReadDual, programQuad);
             MemoryRegions.Add(Otp);
 
             /// Setup standardized driver operations specified by enum SdrBceOpFlow
@@ -157,12 +157,12 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         {
             var registers_state = new { };
             var pgm_erase = new { };
-            var op_module_win = new {
+            var deviceInfo = new {
                                         device_id = 1,
                                         register_state = registers_state, 
                                         pgm_erase = pgm_erase, 
                                     };
-            return JsonConvert.SerializeObject(op_module_win);
+            return JsonConvert.SerializeObject(deviceInfo);
         }
 
         /// <summary>Construct Operation Queues for configured Operations. </summary>

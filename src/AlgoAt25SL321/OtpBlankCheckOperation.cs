@@ -67,11 +67,11 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         {
             Console.WriteLine($"    OtpBlankCheckOperation.BeginRange() - " +
                 $"region.SliceSizeBytes: 0x{region.SliceSizeBytes.ToString("X8")}  startSliceIndex: 0x{startSliceIndex.ToString("X8")}  ");
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.MemoryErased,
-                    $" Failed to enter secured OTP area - Status: {staus} ");
+                    $" Failed to enter secured OTP area - Status: {status} ");
             }
         }
 
@@ -103,11 +103,11 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         ///<inheritdoc/>
         public void EndRange()
         {
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.MemoryErased,
-                    $" Failed to exit secured OTP area - Status: {staus} ");
+                    $" Failed to exit secured OTP area - Status: {status} ");
             }
         }
 
@@ -115,11 +115,11 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         public void EndRange(int[] rangeCrcs)
         {
             Console.WriteLine($"    OtpBlankCheckOperation.EndRange() V3 - ");
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.MemoryErased,
-                    $" Failed to exit secured OTP area - Status: {staus} ");
+                    $" Failed to exit secured OTP area - Status: {status} ");
             }
         }
 

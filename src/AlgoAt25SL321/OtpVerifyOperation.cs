@@ -25,21 +25,21 @@ namespace AlgoAdeAt25.AlgoAt25SL321
 
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.OptionInvalidHardwareSetup,
-                    $" Failed to enter secured OTP area - Status: {staus} ");
+                    $" Failed to enter secured OTP area - Status: {status} ");
             }
         }
 
         public void EndRange(int[] rangeCrcs)
         {
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Exit, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.OptionInvalidHardwareSetup,
-                    $" Failed to exit secured OTP area - Status: {staus} ");
+                    $" Failed to exit secured OTP area - Status: {status} ");
             }
         }
 

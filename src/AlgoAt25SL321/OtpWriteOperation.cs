@@ -46,11 +46,11 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         {
             Console.WriteLine($"    OtpWriteOperation.BeginRange() - " +
                 $"region.SliceSizeBytes: 0x{region.SliceSizeBytes.ToString("X8")}  startSliceIndex: 0x{startSliceIndex.ToString("X8")}  ");
-            uint staus;
-            if (_api.SendCommand(out staus, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
+            uint status;
+            if (_api.SendCommand(out status, (byte)UserOTProtectedCommands.Entry, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.OptionInvalidHardwareSetup,
-                    $" Failed to enter secured OTP area - Status: {staus} ");
+                    $" Failed to enter secured OTP area - Status: {status} ");
             }
         }
 

@@ -244,9 +244,9 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
             /// </summary>
             public override string CollectDeviceInfo()
             {
-                  var jgu32 = new TypeWrapper<string>(((AlgoFpgaApi)FpgaApiV04).CreateStringFromBuffer("", Parameters.UniqueId));
-                  var akt = new Attributes();  
-                  var  jsonConvertedObject = (new CommonJsonObject<TypeWrapper<string>, Attributes>(jgu32,akt));
+                  var uniqueId = new TypeWrapper<string>(((AlgoFpgaApi)FpgaApiV04).CreateStringFromBuffer("", Parameters.UniqueId));
+                  var attributes = new Attributes();  
+                  var  jsonConvertedObject = (new CommonJsonObject<TypeWrapper<string>, Attributes>(uniqueId,attributes));
                   return JsonConvert.SerializeObject(jsonConvertedObject);
 
            }
