@@ -102,7 +102,7 @@ namespace AlgoAdeAt25
                 BusyTimeoutMs = BusyTimeoutMs,
                 EraseTimeoutMs = EraseTimeoutMs,
                 ChipId = ChipId,
-                BlankState = (Byte)BlankState,
+                BlankState = BlankState,
                 StatusRegisterMask = StatusRegisterMask
             };
             IDictionary<string, string> branchConditions = new Dictionary<string, string>();

@@ -41,7 +41,7 @@ namespace AlgoAdeAt25
                   switch (_parms.JobOperation)
                   {
                         case JobOperation.JobOperationProgram:
-                              Logger.Info($"   DUT{@_parms.DutId} - Programming and Verify - Device Register ");
+                              Logger.Info($"   DUT{_parms.DutId} - Programming and Verify - Device Register ");
 
                               //Status Register1
                               var ssParms       = new SQspiCommandParameters(name: "Write Status Register1", spiCommandInstruction: 0x01, 1,1,1,1, wDummyCycles: 0, rDummyCycles: 0, 5, 6, 0xFFFFFFFC, 0, uint.MaxValue);
@@ -107,19 +107,19 @@ namespace AlgoAdeAt25
                   var resultRead    = (byte) (_api.ReadSpecialData(0x05, 1, 10).ResponseData[0] & _parms.At25StatusRegisterMask[0]); // Mask Unalterable status bits
                   if (StatusReg1 != resultRead)
                   {
-                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register1 - Bit:[7-0] - Expected:0x{@StatusReg1:X} - Actual:0x{resultRead:X} ");
+                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register1 - Bit:[7-0] - Expected:0x{StatusReg1:X} - Actual:0x{resultRead:X} ");
                   }
 
                   resultRead  = (byte) (_api.ReadSpecialData(0x35, 1, 10).ResponseData[0] & _parms.At25StatusRegisterMask[1]); // Mask Unalterable status bits
                   if (StatusReg2 != resultRead)
                   {
-                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register2 - Bit:[15-8] - Expected:0x{@StatusReg2:X} - Actual:0x{resultRead:X} ");
+                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register2 - Bit:[15-8] - Expected:0x{StatusReg2:X} - Actual:0x{resultRead:X} ");
                   }
                   
                   resultRead  = (byte) (_api.ReadSpecialData(0x15, 1, 10).ResponseData[0] & _parms.At25StatusRegisterMask[2]); // Mask Unalterable status bits
                   if (StatusReg3 != resultRead)
                   {
-                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register3 - Bit:[23-16] - Expected:0x{@StatusReg3:X} - Actual:0x{resultRead:X} ");
+                        throw new ViperException(ErrorCodes.FailedVerify, $"Status Register3 - Bit:[23-16] - Expected:0x{StatusReg3:X} - Actual:0x{resultRead:X} ");
                   }
             }
 
@@ -134,19 +134,19 @@ namespace AlgoAdeAt25
                   {
                         if ((StatusReg1 | _parms.At25StatusRegisterMask[0]) != _parms.At25StatusRegisterMask[0])
                         {
-                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 1 - Value:0x{@StatusReg1:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[0]:X2} "));
+                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 1 - Value:0x{StatusReg1:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[0]:X2} "));
                               ret = true;
                         }
                   
                         if ((StatusReg2 | _parms.At25StatusRegisterMask[1]) != _parms.At25StatusRegisterMask[1])
                         {
-                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 2 - Value:0x{@StatusReg2:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[1]:X2} "));
+                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 2 - Value:0x{StatusReg2:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[1]:X2} "));
                               ret = true;
                         }
                   
                         if ((StatusReg3 | _parms.At25StatusRegisterMask[2]) != _parms.At25StatusRegisterMask[2])
                         {
-                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 3 - Value:0x{@StatusReg3:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[2]:X2} "));
+                              errors.Add(new DriverValidationError(DriverValidationError.UnsupportedValue, $"Invalid value in Status Register 3 - Value:0x{StatusReg3:X2} - Usable bit Mask:0x{_parms.At25StatusRegisterMask[2]:X2} "));
                               ret = true;
                         }
                   }

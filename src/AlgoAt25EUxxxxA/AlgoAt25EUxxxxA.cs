@@ -513,7 +513,7 @@ Status Register 3: S7 - S0
                 {
                     operations.Enqueue(new DriverOperation(
                                 DriverOperationType.RunOperation,
-                                (IOperation)operation,
+                                operation,
                                 null));
                 }
             }

@@ -206,13 +206,13 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                     if (combinedOperation == 4)
                     {                        
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.SetupRegionRange, null, enabledRegions));
-                    };
+                    }
 
                     //Erase Setup
                     if (combinedOperation == 4 || combinedOperation == 3 || combinedOperation == 1)
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
-                    };
+                    }
 
                     //Blank Verification Setup
                     if (combinedOperation == 4 || combinedOperation == 3 || combinedOperation == 2)

@@ -208,7 +208,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             Parameters.ProgrammedBytes = 0;
             Parameters.Failures = "None";
 
-            return (jsonString);
+            return jsonString;
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
         }
         public void CheckForSecurityRegisterData(IList<MemoryRange> currentRange)
         {
-            OtpDataFlags = (byte)(0x00);
+            OtpDataFlags = 0x00;
 
             foreach (var mr in currentRange)
             {
@@ -311,8 +311,6 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                 if (mr.MemoryRegionIndex == 3) OtpDataFlags = (byte)(OtpDataFlags | 0x20);
             }
             Logger.Info(" Info Row Flag = 0x{0:X2}", OtpDataFlags);
-
-            return;
         }
     }
 
@@ -509,7 +507,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
 
             if (_clearValue1 != (readBytes[0] & _parms.At25StatusRegisterMask[0]))
                 throw new ViperExceptions.ViperException(ErrorCodes.WriteFail,
-                                                         string.Format($"Status Register 1 - Bit:[7-0] - Expected:0x{_clearValue1:X2} - Actual:0x{readBytes[0]:X2}"));
+                                                         $"Status Register 1 - Bit:[7-0] - Expected:0x{_clearValue1:X2} - Actual:0x{readBytes[0]:X2}");
 
             // Write Command
             SQspiCommandParameters writeCmd2 = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
@@ -529,7 +527,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             var masked = readBytes2[0] & 0xC7;
             if (_clearValue2 != (masked & _parms.At25StatusRegisterMask[1]))
                 throw new ViperExceptions.ViperException(ErrorCodes.WriteFail,
-                                                         string.Format($"Status Register 2 - Bit:[7-0] - Expected:0x{_clearValue2:X2} - Actual:0x{readBytes2[0]:X2}"));
+                                                         $"Status Register 2 - Bit:[7-0] - Expected:0x{_clearValue2:X2} - Actual:0x{readBytes2[0]:X2}");
 
             // Write Command
             SQspiCommandParameters writeCmd3 = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
@@ -549,7 +547,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             masked = readBytes3[0] & 0xFB;
             if (_clearValue3 != (masked & _parms.At25StatusRegisterMask[2]))
                 throw new ViperExceptions.ViperException(ErrorCodes.WriteFail,
-                                                         string.Format($"Status Register 3 - Bit:[7-0] - Expected:0x{_clearValue3:X2} - Actual:0x{readBytes3[0]:X2}"));
+                                                         $"Status Register 3 - Bit:[7-0] - Expected:0x{_clearValue3:X2} - Actual:0x{readBytes3[0]:X2}");
         }
 
         public bool Validate(Collection<DriverValidationError> errors)

@@ -132,7 +132,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
 
             AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 2", 53, 1, 1, 1, 0, 0, 0);
             byte[] statRegResults;
-            var success = _apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults);
+            _apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults);
 
             Byte lockBit = 0x08;
 

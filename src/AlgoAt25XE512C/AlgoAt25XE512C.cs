@@ -47,7 +47,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
                   ReleaseStatus     = DriverReleaseStatus.eDriverBetaRelease;
                   AlgoTypeVersion   = 1;
                   Version           = 0;
-                  AlgoFlavor        = (uint)0;
+                  AlgoFlavor        = 0;
                   DeviceId          = 0x3182;
             
                   // Add in device info such as the device part number, memory size, etc..: (mandatory adapter)
@@ -149,7 +149,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
 
                   //Initialize spi driver parameters
                   //
-                  AlgoAt25AlgorithmSettings algoParams = new AlgoAt25AlgorithmSettings(this)
+                  Parameters = new AlgoAt25AlgorithmSettings(this)
                   {
                         DutId                    = DutId,
                         PageSize                 = PageSize,
@@ -176,7 +176,6 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
                         At25StatusRegisterMask   = DeviceIs2MbitsOrGreater ? new byte[]{0x80,0x10} : new byte[]{0x84,0x10}
                   };
                   
-                  Parameters = algoParams;
 
                   //Add the FlashCRC32 region
 
@@ -244,9 +243,9 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
             /// </summary>
             public override string CollectDeviceInfo()
             {
-                  var uniqueId = new TypeWrapper<string>(((AlgoFpgaApi)FpgaApiV04).CreateStringFromBuffer("", Parameters.UniqueId));
+                  var uniqueId = new TypeWrapper<string>(FpgaApiV04.CreateStringFromBuffer("", Parameters.UniqueId));
                   var attributes = new Attributes();  
-                  var  jsonConvertedObject = (new CommonJsonObject<TypeWrapper<string>, Attributes>(uniqueId,attributes));
+                  var  jsonConvertedObject = new CommonJsonObject<TypeWrapper<string>, Attributes>(uniqueId,attributes);
                   return JsonConvert.SerializeObject(jsonConvertedObject);
 
            }

@@ -101,8 +101,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
         /// <returns>true if error found while validating the operation.</returns>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            bool error = false;
-            return error;
+            return false;
         }
 
         /// <summary>Driver test. </summary>

@@ -71,8 +71,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
         /// <returns>  . </returns>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            bool error = false;
-            return error;
+            return false;
         }
 
         /// <summary>Driver test. </summary>

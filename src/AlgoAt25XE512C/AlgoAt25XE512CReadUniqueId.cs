@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using AlgoDioBase;
 using AlgoApi;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Serializable.Data;
@@ -90,8 +89,7 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
         /// <returns></returns>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            bool error = false;
-            return error;
+            return false;
         }
 
         /// <summary>Driver test. </summary>

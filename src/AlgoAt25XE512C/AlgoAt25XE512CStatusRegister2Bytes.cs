@@ -118,13 +118,13 @@ namespace AlgoAdeAt25.AlgoAt25XE512C
         {
             bool error = false;
 
-            if ((byte)(this.StatusReg1 | _parms.At25StatusRegisterMask[0]) != _parms.At25StatusRegisterMask[0])
+            if ((this.StatusReg1 | _parms.At25StatusRegisterMask[0]) != _parms.At25StatusRegisterMask[0])
             {
                 errors.Add(new DriverValidationError(200, string.Format("Invalid value in Status Register 1 - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ",
                         StatusReg1, _parms.At25StatusRegisterMask[0])));
                 error = true;
             }
-            if ((byte)(this.StatusReg2 | _parms.At25StatusRegisterMask[1]) != _parms.At25StatusRegisterMask[1])
+            if ((this.StatusReg2 | _parms.At25StatusRegisterMask[1]) != _parms.At25StatusRegisterMask[1])
             {
                 errors.Add(new DriverValidationError(200, string.Format("Invalid value in Status Register 2 - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ",
                         StatusReg2, _parms.At25StatusRegisterMask[1])));
