@@ -55,7 +55,7 @@ namespace AlgoAdeAt25.AlgoAt25EUxxxxA
             {
                 case JobOperation.WriteAndScan:
                     // Write the Status registers.
-                    SQspiCommandParameters cmd = new SQspiCommandParameters("Write Status Register 1 and 2", 1, 1, 1, 1, 0, 0, 0, 5, 6, 4294967292, 0, 4294967295);
+                    SQspiCommandParameters cmd = new SQspiCommandParameters("Write Status Register 1 and 2", 1, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFC, 0, 0xFFFFFFFF);
                     spiApiResponse rv = this._api.WriteCmdFifoData(cmd, 0, new byte[] { this.StatusReg1, this.StatusReg2 }, true, true);
 
                     if (rv.Fail)
@@ -254,7 +254,7 @@ namespace AlgoAdeAt25.AlgoAt25EUxxxxA
                 case JobOperation.WriteAndScan:
                     //-----------------------------------------
                     // Write the SPI Status Register 1 and 2
-                    SQspiCommandParameters cmd = new SQspiCommandParameters("Write Status Register 1 and 2", 1, 1, 1, 1, 0, 0, 0, 5, 6, 4294967292, 0, 4294967295);
+                    SQspiCommandParameters cmd = new SQspiCommandParameters("Write Status Register 1 and 2", 1, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFC, 0, 0xFFFFFFFF);
                     spiApiResponse rv = this._api.WriteCmdFifoData(cmd, 0, new byte[] { this.StatusReg1, this.StatusReg2 }, true, true);
 
                     if (rv.Fail)
@@ -264,7 +264,7 @@ namespace AlgoAdeAt25.AlgoAt25EUxxxxA
 
                     //-----------------------------------------
                     // Write the SPI Status Register 3
-                    cmd = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 5, 6, 4294967292, 0, 4294967295);
+                    cmd = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFC, 0, 0xFFFFFFFF);
                     rv = this._api.WriteCmdFifoData(cmd, 0, new byte[] { this.StatusReg3 }, true, true);
 
                     if (rv.Fail)

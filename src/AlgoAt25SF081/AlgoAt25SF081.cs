@@ -80,11 +80,11 @@ namespace AlgoAdeAt25.AlgoAt25SF081
 
             var fastReadDual = new SQspiCommandParameters
                 ("Fast Read Dual",
-                59, 1, 1, 2, 3, 0, 8);
+                0x3B, 1, 1, 2, 3, 0, 8);
 
             var fastReadQuad = new SQspiCommandParameters
                 ("Fast Read Quad",
-                107, 1, 1, 4, 3, 0, 8);
+                0x6B, 1, 1, 4, 3, 0, 8);
 
             var pageProgramming = new SQspiCommandParameters
                 ("Page Programming",

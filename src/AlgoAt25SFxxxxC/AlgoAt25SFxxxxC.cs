@@ -242,7 +242,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                 }
 
                 int erase = Convert.ToInt32(JobBceProcessEnum);
-                if (erase == 4) queue.Enqueue(new DriverOperation(DriverOperationType.ErfBlankCheckBeforeEraseOperation, null, enabledRegions));
+                if (erase == (int)BlankCheckOrErase.BlankCheckAndErase) queue.Enqueue(new DriverOperation(DriverOperationType.ErfBlankCheckBeforeEraseOperation, null, enabledRegions));
 
                 if (erase == (int)BlankCheckOrErase.BlankCheckAndErase ||
                     erase == (int)BlankCheckOrErase.Erase || erase == (int)BlankCheckOrErase.EraseOnly)

@@ -100,12 +100,12 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
                 blkSz = (uint)(_parms.NumUserPages / 256);
 
             // Create the block erase command object we will use.
-            // 216 is the default 3 byte address command, we will change this below for larger devices
-            AlgoApi.SQspiCommandParameters cmd = new AlgoApi.SQspiCommandParameters("Block Erase Command - 64K", 216, 1, 1, 1, 3, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
+            // 0xD8 is the default 3 byte address command, we will change this below for larger devices
+            AlgoApi.SQspiCommandParameters cmd = new AlgoApi.SQspiCommandParameters("Block Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
             if (_parms.NumUserPages > 65536)
             {
                 // Mega map stuffs 256Mb devices into this device, so we must send the block erase command that handles the 32 bit address (0xdc)
-                cmd = new AlgoApi.SQspiCommandParameters("4 Byte Block Erase Command - 64K", 220, 1, 1, 1, 4, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
+                cmd = new AlgoApi.SQspiCommandParameters("4 Byte Block Erase Command - 64K", 0xDC, 1, 1, 1, 4, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
             }
 
 
@@ -124,13 +124,13 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             }
 
             // Erase Security Register, 3 Secure OTP Sectors 4K each
-            cmd = new AlgoApi.SQspiCommandParameters("Erase Security Register", 68, 1, 1, 1, 3, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
+            cmd = new AlgoApi.SQspiCommandParameters("Erase Security Register", 0x44, 1, 1, 1, 3, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
             if (_parms.NumUserPages > 65536)
             {
-                cmd = new AlgoApi.SQspiCommandParameters("Erase Security Register", 68, 1, 1, 1, 4, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
+                cmd = new AlgoApi.SQspiCommandParameters("Erase Security Register", 0x44, 1, 1, 1, 4, 0, 0, 5, 6, 0xfffffffe, 0, 0xffffffff);
             }
 
-            AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 2", 53, 1, 1, 1, 0, 0, 0);
+            AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);
             byte[] statRegResults;
             _apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults);
 

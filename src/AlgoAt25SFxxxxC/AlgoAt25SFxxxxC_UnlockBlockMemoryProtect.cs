@@ -94,7 +94,7 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
         public void Run()
         {
             // Software Unlock
-            AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 3 for WPS Bit", 21, 1, 1, 1, 0, 0, 0);
+            AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 3 for WPS Bit", 0x15, 1, 1, 1, 0, 0, 0);
             byte[] dat_in;
             if (_api.ReadDataFifo(readStatusCmd, 0, 1, 1, out dat_in).Fail)
             {
@@ -103,12 +103,12 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
             // Bit 2 of Status Register 3 is the Write Protect Selection bit. WPS = 1 selects individual block protection, so a global unlock is needed.
             if (((dat_in[0]>>2) & 0x01) == 1)
             {
-                AlgoApi.SQspiCommandParameters globalUnlockCmd = new AlgoApi.SQspiCommandParameters("Global Block Unlock", 152, 1, 0, 0, 0, 0, 0, 5, 6, 0xfe, 0, 0xff);
+                AlgoApi.SQspiCommandParameters globalUnlockCmd = new AlgoApi.SQspiCommandParameters("Global Block Unlock", 0x98, 1, 0, 0, 0, 0, 0, 5, 6, 0xfe, 0, 0xff);
                 if (_api.WriteCmdFifoData(globalUnlockCmd, 0, new byte[] { }, true, true).Fail)
                 {
                     throw new ViperException(ErrorCodes.FailedToWriteData, "Failed to Send Global Block Unlock Command");
                 }
-                AlgoApi.SQspiCommandParameters writeDisableCmd = new AlgoApi.SQspiCommandParameters("Write Disable", 4, 1, 0, 0, 0, 0, 0, 5, 6, 0xfc, 0, 0xff);
+                AlgoApi.SQspiCommandParameters writeDisableCmd = new AlgoApi.SQspiCommandParameters("Write Disable", 0x04, 1, 0, 0, 0, 0, 0, 5, 6, 0xfc, 0, 0xff);
                 if (_api.WriteCmdFifoData(writeDisableCmd, 0, new byte[] { }, false, true).Fail)
                 {
                     throw new ViperException(ErrorCodes.FailedToWriteData, "Failed to Write Disable");
