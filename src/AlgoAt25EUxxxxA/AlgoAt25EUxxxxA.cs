@@ -41,26 +41,21 @@ namespace AlgoAdeAt25.AlgoAt25EUxxxxA
         public AlgoAt25EUxxxxA()
         {
             // BOILER STUB
-            // BOILER STUB
             Name = "Adesto support";
             DriverFeature = "Standard Support";
             Keywords = "Serial Flash Memory";
 
             // BOILER STUB
-            // BOILER STUB
             Manufacturer = ManufacturerList.Adesto;
 
             // BOILER STUB
-            // BOILER STUB
             ReleaseStatus = DriverReleaseStatus.Production;
 
-            // BOILER STUB
             // BOILER STUB
             AlgoTypeVersion = 1; // 1...n
             this.Version = 0; // Algo version
             AlgoFlavor = 0;
 
-            // BOILER STUB
             // BOILER STUB
             DeviceId = 65927;
             MemorySize = "16-Mbit";

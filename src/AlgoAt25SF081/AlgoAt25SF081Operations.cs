@@ -91,19 +91,12 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                         _clearValue2, readBytes[0]));
         }
 
-        public bool Validate(
-            Collection
-                <DriverValidationError>
-                errors)
+        public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
         }
 
-        public virtual bool Test(
-            Collection
-                <DriverValidationError
-                >
-                errors)
+        public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return false;
         }
@@ -223,19 +216,12 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             }
         }
 
-        public bool Validate(
-            Collection
-                <DriverValidationError>
-                errors)
+        public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
         }
 
-        public virtual bool Test(
-            Collection
-                <DriverValidationError
-                >
-                errors)
+        public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return false;
         }
@@ -401,10 +387,7 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                    StatusReg2, actualStatus2));
         }
 
-        public bool Validate(
-            Collection
-                <DriverValidationError>
-                errors)
+        public bool Validate(Collection<DriverValidationError> errors)
         {
             var hasErrors = false;
 
@@ -428,11 +411,7 @@ namespace AlgoAdeAt25.AlgoAt25SF081
             return hasErrors;
         }
 
-        public virtual bool Test(
-            Collection
-                <DriverValidationError
-                >
-                errors)
+        public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return false;
         }
