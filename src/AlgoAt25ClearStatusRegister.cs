@@ -67,8 +67,8 @@ namespace AlgoAdeAt25
 
         public void Run()
         {
-            SQspiCommandParameters writeStatus1 = new SQspiCommandParameters("Write Status Register 1", 0x01, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
-            spiApiResponse response = _api.WriteRegister(writeStatus1, _clearValue1, 1);
+            SQspiCommandParameters writeStatus = new SQspiCommandParameters("Write Status Register 1", 0x01, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
+            spiApiResponse response = _api.WriteRegister(writeStatus, _clearValue1, 1);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 1 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
@@ -82,8 +82,8 @@ namespace AlgoAdeAt25
             if (_clearCount > 1)
             {
 
-                writeStatus1 = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
-                response = _api.WriteRegister(writeStatus1, _clearValue2, 1);
+                writeStatus = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
+                response = _api.WriteRegister(writeStatus, _clearValue2, 1);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 2 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
@@ -101,8 +101,8 @@ namespace AlgoAdeAt25
             if (_clearCount > 2)
             {
 
-                writeStatus1 = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
-                response = _api.WriteRegister(writeStatus1, _clearValue3, 1);
+                writeStatus = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 0u, 0x00, 0xFFFFFFFF);
+                response = _api.WriteRegister(writeStatus, _clearValue3, 1);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 3 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
@@ -117,8 +117,8 @@ namespace AlgoAdeAt25
             if (_clearCount > 3)
             {
 
-                writeStatus1 = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
-                response = _api.WriteRegister(writeStatus1, (uint)(0x0400 + _clearValue4), 2);
+                writeStatus = new SQspiCommandParameters("Write Status Register 4", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
+                response = _api.WriteRegister(writeStatus, (uint)(0x0400 + _clearValue4), 2);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 4 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
@@ -136,8 +136,8 @@ namespace AlgoAdeAt25
             if (_clearCount > 4)
             {
 
-                writeStatus1 = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
-                response = _api.WriteRegister(writeStatus1, (uint)(0x0500 + _clearValue5), 2);
+                writeStatus = new SQspiCommandParameters("Write Status Register 5", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
+                response = _api.WriteRegister(writeStatus, (uint)(0x0500 + _clearValue5), 2);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 5 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));
@@ -154,8 +154,8 @@ namespace AlgoAdeAt25
             if (_clearCount > 5)
             {
 
-                writeStatus1 = new SQspiCommandParameters("Write Status Register 6", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
-                response = _api.WriteRegister(writeStatus1, (uint)(0x0600 + _clearValue6), 2);
+                writeStatus = new SQspiCommandParameters("Write Status Register 6", 0x71, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFF - 1u - 2u, 0x00, 0xFFFFFFFF);
+                response = _api.WriteRegister(writeStatus, (uint)(0x0600 + _clearValue6), 2);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.ClearSecurity, string.Format(" Failed to clear Status Register 6 - Status:0x{0:X8} - {1}  ", response.ResponseValue, response.ResponseString));

@@ -171,9 +171,9 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                        0xD8, 1, 1, 1,
                        3, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
 
-            for (uint page = 0; page < _parms.NumUserPages / 256; page+=8)
+            for (uint block = 0; block < _parms.NumUserPages / 256; block+=8)
             {
-                uint eraseAddress = page * 0x10000;
+                uint eraseAddress = block * 0x10000;
                 _api.EraseDevice(eraseCmd, 8, 0x10000, eraseAddress, 0x10000);
                 
                 var apiResponse = _api.EndVerifyData(20000);
@@ -198,11 +198,11 @@ namespace AlgoAdeAt25.AlgoAt25SF081
                 byte[] readBytes;
                 _api.ReadDataFifo(readSrCmd, 0, 1, 1, out readBytes);
                 byte bitMask = 0x08;
-                for (uint page = 1; page < 4; page++) // There are 3 security registers in OTP mode
+                for (uint securityRegister = 1; securityRegister < 4; securityRegister++) // There are 3 security registers in OTP mode
                 {
                     if ((readBytes[0] & bitMask) == 0) //Erase only if locked bit not set
                     {
-                        uint eraseAddress = page * 0x100;
+                        uint eraseAddress = securityRegister * 0x100;
                         _api.EraseDevice(eraseSRCmd, 1, 0x100, eraseAddress, 0x100);
 
                         var apiResponse = _api.EndVerifyData(20000);
