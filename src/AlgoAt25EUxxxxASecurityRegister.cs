@@ -250,7 +250,7 @@ namespace AlgoAdeAt25
             {
                 get
                 {
-                    return "Verify";
+                    return "Blank Check";
                 }
             }
             public bool ModifiesDevice

@@ -72,11 +72,11 @@ namespace AlgoAdeAt25
 
             if (resp.Status != spiApiResponseStatus.Success)
             {
-                throw new ViperException(ErrorCodes.EraseFail, "Read Unique ID Error !!! ");
+                throw new ViperException(ErrorCodes.ReadUniqueIdFailed, "Read Unique ID Error !!! ");
             }
             if (resp.ResponseData.Length != 8)
             {
-                throw new ViperException(ErrorCodes.EraseFail, String.Format("Read Unique ID Error - unexpected ID length from device - {0} !!! ", resp.ResponseData.Length));
+                throw new ViperException(ErrorCodes.ReadUniqueIdFailed, String.Format("Read Unique ID Error - unexpected ID length from device - {0} !!! ", resp.ResponseData.Length));
             }
             _parms.UniqueId = new byte[8];
             Array.Copy(resp.ResponseData, 0, _parms.UniqueId, 0, 8);

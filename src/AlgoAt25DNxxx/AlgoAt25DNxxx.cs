@@ -563,8 +563,14 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
                                                 0x00,
                                                 0x00);
 
-            _api.ReadDataFifo(rdStatusRegister, 0x00, 0x01, 0x02,
+            response = _api.ReadDataFifo(rdStatusRegister, 0x00, 0x01, 0x02,
                 out var statusRegister);
+
+            if (response.Fail == true)
+            {
+                throw new ViperException(ErrorCodes.ReadOperationFailed,
+                   "Failed to Read Status Register - " + response.ResponseString);
+            }
 
             Logger.Info($"Status Register 1 value from device: 0x{statusRegister[0]:X2}");
 
@@ -611,14 +617,20 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
                                                 0x00,
                                                 0x00);
 
-            _api.ReadDataFifo(rdStatusRegister, 0x00, 0x01, 0x02,
+            response = _api.ReadDataFifo(rdStatusRegister, 0x00, 0x01, 0x02,
                 out var statusRegister2);
+
+            if (response.Fail == true)
+            {
+                throw new ViperException(ErrorCodes.ReadOperationFailed,
+                   "Failed to Read Status Register - " + response.ResponseString);
+            }
 
             Logger.Info($"Status Register 2 value from device: 0x{statusRegister2[1]:X2}");
 
             //Compare device status register read versus architecture defaults and mask 
 
-            if (_clearValue2 != (statusRegister2[1] & _parms.At25StatusRegisterMask[1]))
+            if (_clearValue2 != (statusRegister2[1] & 0x18))
             {
                 throw new ViperException(
                     ErrorCodes.AlgorithmBceFail,
@@ -918,8 +930,14 @@ namespace AlgoAdeAt25.AlgoAt25DNxxx
             var cReadIDCommand    = new SQspiCommandParameters("Read Unique ID",cReadIdInstruction,0x01,0x01,0x01,0x03, 0, 0x10);
 
             //Read 64 bytes of unique id
-            _api.ReadDataFifo(cReadIDCommand, 0x40, 0x01, 0x40, 
+            var response = _api.ReadDataFifo(cReadIDCommand, 0x40, 0x01, 0x40, 
                 out var uiUniqueID);
+
+            if (response.Fail == true)
+            {
+                throw new ViperException(ErrorCodes.ReadUniqueIdFailed,
+                   "Failed to Read Unique ID - " + response.ResponseString);
+            }
 
             Logger.Info("Unique ID from device: " + BitConverter.ToString(uiUniqueID));
 

@@ -871,7 +871,10 @@ Status Register 3: S7 - S0
                 32      // 4 dummy bytes
                 );
 
-            this._api.ReadDataFifo(cmdParms, 0, 1, 16, out byte[] uniqueId);
+            if (this._api.ReadDataFifo(cmdParms, 0, 1, 16, out byte[] uniqueId).Fail)
+            {
+                throw new ViperException(ErrorCodes.ComFailure, "Failed to Read Unique ID");
+            }
 
             Logger.Info("Unique ID from device: " + BitConverter.ToString(uniqueId));
 

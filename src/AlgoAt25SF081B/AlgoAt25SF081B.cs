@@ -206,11 +206,11 @@ namespace AlgoAdeAt25.AlgoAt25SF081B {
                 UniqueId = uniqueId,
                 StatusRegisterBefore = sr1HexResult.Substring(
                     0,
-                    Parameters.StatusRegisterCount * (StatusRegister3Version1 ? 3 : 2)
+                    Parameters.StatusRegisterCount * 3
                 ).TrimEnd(' '),
                 StatusRegisterAfter = sr2HexResult.Substring(
                     0,
-                    Parameters.StatusRegisterCount * (StatusRegister3Version1 ? 3 : 2)
+                    Parameters.StatusRegisterCount * 3
                 ).TrimEnd(' '),
                 ProgrammedBytes = numBytesHexResult.TrimEnd(' '),
                 Failures = Parameters.Failures.TrimEnd(' ')

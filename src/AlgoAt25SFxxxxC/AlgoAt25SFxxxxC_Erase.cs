@@ -132,7 +132,10 @@ namespace AlgoAdeAt25.AlgoAt25SFxxxxC
 
             AlgoApi.SQspiCommandParameters readStatusCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);
             byte[] statRegResults;
-            _apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults);
+            if (_apiV04.ReadDataFifo(readStatusCmd, 0, 1, 1, out statRegResults).Fail)
+            {
+                throw new ViperException(ErrorCodes.FailedToEraseDevice, "Failed to Read Status Register 2");
+            }
 
             Byte lockBit = 0x08;
 

@@ -38,7 +38,7 @@ namespace AlgoAdeAt25.AlgoAt25SL321
         }
 
         ///<inheritdoc/>
-        public string Name { get { return "Verify OTP"; } }
+        public string Name { get { return "Blank Check OTP"; } }
 
         ///<inheritdoc/>
         public bool ModifiesDevice { get { return false; } }
